@@ -74,6 +74,9 @@ namespace Tests
             Engine.RunFrame(0.1f);
         }
 
+        internal static void Near(Vector3 expected, Vector3 actual) =>
+            Assert.True((expected - actual).magnitude < 0.01f, "expected " + expected + ", got " + actual);
+
         internal static int Live<T>() where T : Component => Object.FindObjectsByType<T>().Count(c => c.GetComponent<ZNetView>()?.IsValid() == true);
     }
 }
