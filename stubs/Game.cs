@@ -737,6 +737,7 @@ public class Player : Humanoid
         var plant = m_placementGhost.GetComponent<Plant>();
         Heightmap ground = Heightmap.FindHeightmap(point);
         if (Location.IsInsideNoBuildLocation(point)) return PlacementStatus.NoBuildZone;
+        if (!PrivateArea.CheckAccess(point, 0f, false)) return PlacementStatus.PrivateZone;
         if (extension != null && extension.FindClosestStationInRange(point) == null) return PlacementStatus.ExtensionMissingStation;
         if (extension != null && extension.OtherExtensionInRange(extension.m_spaceRequirement)) return PlacementStatus.MoreSpace;
         if (plant != null && (ground == null || (ground.GetBiome(point) & plant.m_biome) == 0)) return PlacementStatus.WrongBiome;

@@ -74,9 +74,23 @@ namespace Tests
             Engine.RunFrame(0.1f);
         }
 
+        internal static void Set(string section, string key, object value) =>
+            Plugin.Config[new ConfigDefinition(section, key)].BoxedValue = value;
+
+        internal static void Select(Player p, string piece) => p.GetRightItem().m_shared.m_buildPieces.SetSelected(piece);
+
+        /// <summary>The player and its camera look north, this far down.</summary>
+        internal static void Look(Player p, float pitch)
+        {
+            p.m_lookPitch = pitch;
+            GameCamera.instance.UpdateCamera(0f);
+        }
+
+        internal static int Count(string prefab) => Object.FindObjectsByType<Piece>()
+            .Count(c => c.name == prefab + "(Clone)" && c.GetComponent<ZNetView>().IsValid());
+
         internal static void Near(Vector3 expected, Vector3 actual) =>
             Assert.True((expected - actual).magnitude < 0.01f, "expected " + expected + ", got " + actual);
 
-        internal static int Live<T>() where T : Component => Object.FindObjectsByType<T>().Count(c => c.GetComponent<ZNetView>()?.IsValid() == true);
     }
 }
