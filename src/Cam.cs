@@ -408,8 +408,9 @@ namespace BuildCameraPlus
 
         private static void Restore(Player p, float old)
         {
-            // A negative value means nothing was lifted.
-            if (old >= 0) p.m_maxPlaceDistance = old;
+            // Zero or less means nothing was lifted: -1 from the prefix, or 0 when an earlier
+            // prefix returned false and this one never ran.
+            if (old > 0) p.m_maxPlaceDistance = old;
         }
 
         [HarmonyPatch(typeof(Player), "PieceRayTest")]
