@@ -26,11 +26,11 @@ GameObject Spawn(string prefab, float x, float z)
 // others a little, a cultivated carrot field with a ripe row, and a beehive beside the field.
 EnvMan.m_wet = true;
 Heightmap.Create(Vector3.zero, 200f, Heightmap.Biome.Meadows, false);
-Heightmap.Create(new Vector3(-8f, 0f, 4f), 6f, Heightmap.Biome.Meadows, true);
+Heightmap.Create(new Vector3(-5f, 0f, 0f), 6f, Heightmap.Biome.Meadows, true);
 Spawn("piece_workbench", 4f, 0f);
 foreach (float x in new[] { -2f, 0f, 2f }) Spawn("wood_wall", x, 4f).GetComponent<WearNTear>().Damage(x == 0f ? 60f : 20f);
-for (int i = 0; i < 5; i++) Spawn("Pickable_Carrot", -10f + i, 6f);
-Spawn("piece_beehive", -8f, 8f);
+for (int i = 0; i < 5; i++) Spawn("Pickable_Carrot", -7f + i, 2f);
+Spawn("piece_beehive", -9f, -2f);
 
 Player player = Game.SpawnPlayer(Vector3.zero);
 player.m_lookPitch = 20f;

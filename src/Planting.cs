@@ -239,10 +239,10 @@ namespace BuildCameraPlus
             Plant plant = piece.GetComponent<Plant>();
             Quaternion turn = ghost.transform.rotation;
             // Layout and Affordable run after the hand placement has already used one set, so the
-            // stock is one lower here than in Tick. With 4 sets, 3 remain, count is 2, and only 2
-            // more plants go in.
+            // stock is one lower here than in Tick and needs no second subtraction. With 4 sets, 3
+            // remain, and 3 more plants go in, as the markers showed.
             List<Vector3> spots = Layout(piece, ghost);
-            int count = Affordable(__instance, piece) - 1;
+            int count = Affordable(__instance, piece);
             // The plant just placed by hand is near the ghost position, so it can be measured
             // straight away.
             MeasureReach(piece, ghost.transform.position);
@@ -352,7 +352,8 @@ namespace BuildCameraPlus
         private static GameObject Marker(int i)
         {
             // Markers are created as needed and reused from then on. They are never destroyed,
-            // only hidden.
+            // only hidden; a scene change destroys them, though, and those are made anew.
+            markers.RemoveAll(m => m == null);
             while (markers.Count <= i)
             {
                 GameObject dot = GameObject.CreatePrimitive(PrimitiveType.Sphere);
