@@ -207,7 +207,6 @@ public class ItemDrop : MonoBehaviour
             public string m_description = "";
             public int m_maxStackSize = 50;
             public bool m_useDurability;
-            public float m_maxDurability = 100f;
             public float m_useDurabilityDrain = 1f;
             public float m_attackStamina = 10f;
             public Sprite[] m_icons = new Sprite[0];
