@@ -640,10 +640,11 @@ public class Player : Humanoid
         {
             UpdatePlacementGhost(false);
             UpdateWearNTearHover();
-            if (ZInput.GetButtonDown("Attack") && GetSelectedPiece() != null)
+            Piece selected = GetSelectedPiece();
+            if (ZInput.GetButtonDown("Attack") && selected != null)
             {
-                if (GetSelectedPiece().m_repairPiece) Repair(GetRightItem());
-                else TryPlacePiece(GetSelectedPiece());
+                if (selected.m_repairPiece) Repair(GetRightItem());
+                else TryPlacePiece(selected);
             }
 
             if (ZInput.GetButtonDown("Remove")) m_removePressedTime = Time.time;
@@ -954,15 +955,12 @@ public class ObjectDB : MonoBehaviour
         GameObject wood = Item("Wood", "$item_wood"), stone = Item("Stone", "$item_stone"), iron = Item("Iron", "$item_iron");
         GameObject seeds = Item("CarrotSeeds", "$item_carrotseeds"), carrot = Item("Carrot", "$item_carrot");
 
-        Piece workbench = Build("piece_workbench", "$piece_workbench", new Vector3(2f, 1f, 1f), null, (wood, 10));
-        workbench.gameObject.AddComponent<CraftingStation>().m_name = workbench.m_name;
+        Piece workbench = Station("piece_workbench", "$piece_workbench", new Vector3(2f, 1f, 1f), null, (wood, 10));
         var circle = new GameObject("AreaMarker");
         circle.transform.SetParent(workbench.transform, false);
         workbench.GetComponent<CraftingStation>().m_areaMarkerCircle = circle.AddComponent<CircleProjector>();
-        Piece stonecutter = Build("piece_stonecutter", "$piece_stonecutter", new Vector3(1.5f, 1f, 1f), workbench, (wood, 10), (iron, 2));
-        stonecutter.gameObject.AddComponent<CraftingStation>().m_name = stonecutter.m_name;
-        Piece forge = Build("forge", "$piece_forge", new Vector3(2f, 1.5f, 1.5f), workbench, (stone, 4));
-        forge.gameObject.AddComponent<CraftingStation>().m_name = forge.m_name;
+        Piece stonecutter = Station("piece_stonecutter", "$piece_stonecutter", new Vector3(1.5f, 1f, 1f), workbench, (wood, 10), (iron, 2));
+        Piece forge = Station("forge", "$piece_forge", new Vector3(2f, 1.5f, 1.5f), workbench, (stone, 4));
 
         var repair = new GameObject("Repair");
         repair.transform.SetParent(root.transform, false);
@@ -1022,6 +1020,13 @@ public class ObjectDB : MonoBehaviour
         piece.m_craftingStation = station?.GetComponent<CraftingStation>();
         piece.m_resources = cost.Select(c => new Piece.Requirement { m_resItem = c.item.GetComponent<ItemDrop>(), m_amount = c.amount }).ToArray();
         m_pieces.Add(piece.gameObject);
+        return piece;
+    }
+
+    private Piece Station(string name, string token, Vector3 size, Piece station, params (GameObject item, int amount)[] cost)
+    {
+        Piece piece = Build(name, token, size, station, cost);
+        piece.gameObject.AddComponent<CraftingStation>().m_name = token;
         return piece;
     }
 

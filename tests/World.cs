@@ -91,6 +91,5 @@ namespace Tests
 
         internal static void Near(Vector3 expected, Vector3 actual) =>
             Assert.True((expected - actual).magnitude < 0.01f, "expected " + expected + ", got " + actual);
-
     }
 }
