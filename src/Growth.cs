@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
 
@@ -12,9 +12,9 @@ namespace BuildCameraPlus
             AccessTools.FieldRefAccess<Plant, ZNetView>("m_nview");
 
         /// <summary>
-        /// The time of the last update, per plant.
+        /// The time of the last update, per plant; a plant that is gone drops out with it.
         /// </summary>
-        private static readonly Dictionary<Plant, float> lastSeen = new Dictionary<Plant, float>();
+        private static readonly ConditionalWeakTable<Plant, StrongBox<float>> lastSeen = new ConditionalWeakTable<Plant, StrongBox<float>>();
 
         private static readonly System.Reflection.MethodInfo CheckBiome =
             AccessTools.Method(typeof(Beehive), "CheckBiome");
@@ -65,13 +65,13 @@ namespace BuildCameraPlus
             // Only the owner writes the bonus, so it is not added once per client.
             if (view == null || !view.IsValid() || !view.IsOwner()) return;
 
-            bool seen = lastSeen.TryGetValue(__instance, out float before);
+            bool seen = lastSeen.TryGetValue(__instance, out StrongBox<float> before);
             // The time is stored before the early returns, so the next gap is measured from this
             // update.
-            lastSeen[__instance] = time;
+            lastSeen.AddOrUpdate(__instance, new StrongBox<float>(time));
             if (!seen) return;
 
-            float dt = time - before;
+            float dt = time - before.Value;
             // For example, dt 10 at speed 3 adds 10 × 2 = 20 seconds of bonus.
             if (dt <= 0f || dt > 60f) return;
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -240,19 +241,24 @@ internal static class Rules
         AccessTools.FieldRefAccess<CraftingStation, float>("m_buildRange");
     private static readonly AccessTools.FieldRef<CraftingStation, CircleProjector> RangeCircle =
         AccessTools.FieldRefAccess<CraftingStation, CircleProjector>("m_areaMarkerCircle");
+    /// <summary>Each station's own range, kept the first time its extensions are counted.</summary>
+    private static readonly ConditionalWeakTable<CraftingStation, StrongBox<float>> ownRange = new();
 
     /// <summary>The build range is widened after every recalculation of the station's extensions.</summary>
     [HarmonyPatch(typeof(CraftingStation), nameof(CraftingStation.GetExtensions)), HarmonyPostfix]
     private static void WiderRange(CraftingStation __instance)
     {
+        var own = ownRange.GetValue(__instance, s => new StrongBox<float>(BuiltRange(s))).Value;
         if (!Plugin.modEnabled.Value || !buildRangeEnabled.Value)
         {
+            // Switched off, the station gets its own range back.
+            BuiltRange(__instance) = own;
             return;
         }
 
         // Max keeps a station whose own range is larger; a 20 m station with 100 configured
-        // becomes 100, a 120 m one stays 120.
-        var range = Mathf.Max(BuiltRange(__instance), buildRange.Value);
+        // becomes 100, a 120 m one stays 120, and a lowered setting shrinks it back.
+        var range = Mathf.Max(own, buildRange.Value);
         BuiltRange(__instance) = range;
         var circle = RangeCircle(__instance);
         if (circle != null)
